@@ -493,7 +493,7 @@ namespace Singularity.EAI
         private bool IsValidGroupMember(out SGAI.GroupData group)
         {
             group = null;
-            if (_data.Role == SGAI.BehaviorRole.Solitary || _data.Group == null)
+            if (_data.Role == SGAI.GroupRole.None || _data.Group == null)
             {
                 return false;
             }
@@ -509,7 +509,7 @@ namespace Singularity.EAI
 
         private bool TryAdoptSharedTarget()
         {
-            if (_data == null || _data.Role == SGAI.BehaviorRole.Solitary || _data.Group == null)
+            if (_data == null || _data.Role == SGAI.GroupRole.None || _data.Group == null)
             {
                 return false;
             }
@@ -554,7 +554,7 @@ namespace Singularity.EAI
         /// </summary>
         private bool HandleTargetLoss(EntityAlive target, bool personallySensed)
         {
-            if (_data.Role != SGAI.BehaviorRole.Solitary && _data.Group != null)
+            if (_data.Role != SGAI.GroupRole.None && _data.Group != null)
             {
                 return HandleGroupTargetLoss(target, personallySensed);
             }

@@ -1,4 +1,3 @@
-using Platform;
 using UnityEngine;
 
 namespace Singularity.EAI

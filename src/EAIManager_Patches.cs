@@ -23,7 +23,8 @@ namespace Singularity.EAI
             { "RunawayFromEntitySG", typeof(EAIRunawayFromEntitySG) },
             { "RunawayWhenHurtSG", typeof(EAIRunawayWhenHurtSG) },
             { "SetTargetSG", typeof(EAISetTargetSG) },
-            { "TerritorialSG", typeof(EAITerritorialSG) }
+            { "TerritorialSG", typeof(EAITerritorialSG) },
+            { "TrackPreySG", typeof(EAITrackPreySG) }
         };
         
         [HarmonyPatch("GetType", new Type[] { typeof(string) })]
