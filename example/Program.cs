@@ -149,12 +149,10 @@ namespace Singularity.Example
                 }
             }
 
-            if (SGAI.TryGetData(creature, out SGAI.EData data))
-            {
-                state["role"] = data.Role.ToString();
-                state["alpha"] = Name(data.MyAlpha);
-                state["food"] = data.Food.ToString();
-            }
+            SGAI.TryGetData(creature, out SGAI.EData data);
+            state["role"] = (data?.Role ?? SGAI.GroupRole.None).ToString();
+            state["alpha"] = Name(data?.MyAlpha);
+            state["food"] = (data?.Food ?? 0).ToString();
 
             seen.TryGetValue(creature, out Dictionary<string, string> last);
             seen[creature] = state;

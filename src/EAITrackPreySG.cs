@@ -144,6 +144,7 @@ namespace Singularity.EAI
         public override void Reset()
         {
             base.Reset();
+            theEntity.moveHelper.Stop();
             _targetPrey = null;
         }
 
