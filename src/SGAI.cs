@@ -46,20 +46,19 @@ namespace Singularity.EAI
             /// </summary>
             private const float TARGET_LOSS_SECONDS = 10f;
 
+            /// <summary>
+            /// -1 means no limit.
+            /// </summary>
+            private readonly short _followerSlots;
             private EntityAlive _sharedTarget;
             private float _lastSensedTime;
             private int _frame = -1;
 
             public GroupData(EntityAlive alpha, short followerSlots)
             {
-                FollowerSlots = followerSlots;
+                _followerSlots = followerSlots;
                 Members.Add(alpha);
             }
-
-            /// <summary>
-            /// -1 means no limit.
-            /// </summary>
-            public short FollowerSlots { get; }
 
             /// <summary>
             /// The alpha first, then the followers.
@@ -70,7 +69,7 @@ namespace Singularity.EAI
 
             public bool HasDetectedThisFrame { get; private set; }
 
-            public bool HasFreeSlot => FollowerSlots < 0 || Members.Count - 1 < FollowerSlots;
+            public bool HasFreeSlot => _followerSlots < 0 || Members.Count - 1 < _followerSlots;
 
             /// <summary>
             /// A new target starts its loss count afresh.

@@ -127,7 +127,7 @@ public class PathEntity
 
 public class PathNavigate
 {
-    public float speed;
+    internal float speed;
     private PathEntity _path;
 
     public PathEntity getPath() => _path;
@@ -152,9 +152,9 @@ public class PathNavigate
 
 public class EntityMoveHelper
 {
-    public Vector3 moveTo;
-    public bool hasMoveTo;
-    public bool run;
+    internal Vector3 moveTo;
+    internal bool hasMoveTo;
+    internal bool run;
     private PathNavigate _navigator;
 
     internal EntityMoveHelper(PathNavigate _navigator)
