@@ -356,7 +356,7 @@ namespace Singularity.EAI
             }
 
             var sharedTarget = group.SharedTarget;
-            if (sharedTarget == null || !sharedTarget.IsAlive())
+            if (sharedTarget == null)
             {
                 return false;
             }
@@ -515,7 +515,7 @@ namespace Singularity.EAI
             }
 
             var target = _data.Group.SharedTarget;
-            if (target == null || !target.IsAlive())
+            if (target == null)
             {
                 return false;
             }

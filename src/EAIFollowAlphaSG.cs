@@ -109,7 +109,7 @@ namespace Singularity.EAI
             {
                 // Leaving the stop radius restarts the cooldown from zero.
                 _stopCooldown = 0f;
-                return currentDistance > followThreshold;
+                return true;
             }
         }
         

@@ -218,8 +218,10 @@ namespace Singularity.EAI
             // Priority 3: Startled behavior (Panic)
             if (_data.IsStartled)
             {
-                // Clear attack target during startle so we don't attack while panicking
-                if (theEntity.GetAttackTarget() != null)
+                // Clear attack target during startle so we don't attack while panicking; it is
+                // kept below as a flee source.
+                EntityAlive attackTarget = theEntity.GetAttackTarget();
+                if (attackTarget != null)
                 {
                     theEntity.SetAttackTarget(null, 0);
                 }
@@ -229,9 +231,9 @@ namespace Singularity.EAI
                 {
                     enemy = theEntity.noisePlayer;
                 }
-                else if (theEntity.GetAttackTarget() != null && theEntity.GetAttackTarget().IsAlive())
+                else if (attackTarget != null && attackTarget.IsAlive())
                 {
-                    enemy = theEntity.GetAttackTarget();
+                    enemy = attackTarget;
                 }
                 else
                 {
@@ -574,7 +576,7 @@ namespace Singularity.EAI
             foreach (Entity entity in _entityList)
             {
                 EntityAlive candidate = entity as EntityAlive;
-                if (candidate == null)
+                if (candidate == null || candidate == theEntity)
                     continue;
 
                 if (_data.IsInSameGroupAs(candidate))

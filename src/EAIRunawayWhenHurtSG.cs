@@ -415,9 +415,8 @@ namespace Singularity.EAI
                 return false;
             }
 
-            // The newest point is preferred, as in CanExecute but without the minimum-distance
-            // swap.
-            Vector3 safePos = _hasCurrentSafe ? _safeLocationCurrent : _safeLocationPrev;
+            // The point CanExecute chose, after its minimum-distance swap.
+            Vector3 safePos = _targetPos;
 
             // Returning false here makes Continue end the retreat when the navigator has no path.
             if (Vector3.Distance(_entity.position, safePos) < DISTANCE_TO_SAFE_LOCATION_EPSILON)

@@ -230,7 +230,7 @@ namespace Singularity.EAI
             }
 
             var sharedTarget = _data.Group.SharedTarget;
-            if (sharedTarget == null || !sharedTarget.IsAlive())
+            if (sharedTarget == null)
                 return false;
 
             if (sharedTarget.IsDead())
@@ -450,7 +450,7 @@ namespace Singularity.EAI
             if (_data != null && _data.IsInSameGroupAs(candidate))
                 return;
 
-            if (!IsAllowedType(candidate, targetTypes))
+            if (!IsAllowedType(candidate, targetTypes) && !(candidate.IsDead() && IsAllowedType(candidate, _corpseTypes)))
                 return;
 
             if (_data != null && _data.IsInSameGroupAs(candidate))

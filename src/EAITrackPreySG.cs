@@ -198,7 +198,7 @@ namespace Singularity.EAI
                     if (candidate == null || candidate == theEntity || candidate.IsDead())
                         continue;
 
-                    if (!IsEligibleHunter() && _data.Group != null && _data.IsInSameGroupAs(candidate))
+                    if (_data.Group != null && _data.IsInSameGroupAs(candidate))
                         continue;
 
                     float distSq = theEntity.GetDistanceSq(candidate);

@@ -171,7 +171,11 @@ namespace Singularity.Tests
             EntityAlive follower = scene.Spawn(wolf, 15, 0);
 
             scene.Tick(20);
-            Assert.True(Scene.Runs<EAIFollowAlphaSG>(follower));
+            for (int i = 0; i < 200 && follower.GetDistance(alpha) > 7.5f; i++)
+            {
+                Assert.True(Scene.Runs<EAIFollowAlphaSG>(follower));
+                scene.Tick(1);
+            }
             scene.Tick(200);
 
             Assert.True(follower.GetDistance(alpha) <= 7.5f);
@@ -337,6 +341,7 @@ namespace Singularity.Tests
         [InlineData("EntityEnemyAnimal", "", "EntityAnimal", "Animal", false)]
         [InlineData("EntityEnemyAnimal", "class=EntityAnimal;corpseFlags=None", "EntityAnimal", "Animal", true)]
         [InlineData("EntityEnemyAnimal", "", "EntityAnimal", "Animal,Edible", false, 50)]
+        [InlineData("EntityEnemyAnimal", "class=EntityPlayer;corpseClass=EntityAnimal", "EntityAnimal", "Animal,Edible", true)]
         public void SetTargetSGCorpseRules(string eaterType, string data, string corpseType, string corpseFlags, bool eats, int food = 0)
         {
             var scene = new Scene();
@@ -406,6 +411,20 @@ namespace Singularity.Tests
 
             Assert.True(alpha.position.x > 1f);
             Assert.Equal(0f, follower.position.x);
+        }
+
+        [Fact]
+        public void TrackPreySGAlphaPassesOverItsOwnPackmates()
+        {
+            var scene = new Scene();
+            EntityClass wolf = Wolf("AITask-1=GroupUpSG|chance=1", "AITask-2=TrackPreySG|class=EntityEnemyAnimal");
+            EntityAlive alpha = scene.Spawn(wolf, 0, 0);
+            scene.Spawn(wolf, 0, 5);
+            scene.Spawn(Creature("EntityEnemyAnimal", 1), -20, 0);
+
+            scene.Tick(40);
+
+            Assert.True(alpha.position.x < -1f);
         }
     }
 }

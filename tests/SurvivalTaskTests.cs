@@ -174,6 +174,7 @@ namespace Singularity.Tests
         /// </summary>
         [Theory]
         [InlineData("flags=Zombie", "Zombie", 0, false, false)]
+        [InlineData("flags=Animal", "Animal", 0, false, false)]
         [InlineData("flags=Player;forced=EntityZombie", "Zombie", 0, false, true)]
         [InlineData("flags=Zombie;safeFlags=Edible", "Zombie,Edible", 20, false, false)]
         [InlineData("flags=Zombie", "Zombie", 20, true, false)]

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
 using Singularity.Example;
@@ -54,6 +55,24 @@ namespace Singularity.Tests
 
             Assert.Equal(expected, property.GetAttribute("value"));
             Assert.Equal(new[] { $"Attribute \"value\" replaced by: \"{Game.LoadMod().Name}\"" }, Comments(property));
+        }
+
+        [Fact]
+        public void SetWithAnOpReadsAndWritesDotDecimalsWhateverTheCulture()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            var commaDecimals = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            commaDecimals.NumberFormat.NumberDecimalSeparator = ",";
+            commaDecimals.NumberFormat.NumberGroupSeparator = ".";
+            CultureInfo.CurrentCulture = commaDecimals;
+            try
+            {
+                Assert.Equal("1.5,5", RunSet(Property("Health", "3,10"), Set("multiplyFloat(0.5)")).GetAttribute("value"));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Theory]

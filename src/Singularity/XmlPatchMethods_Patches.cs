@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
@@ -354,7 +355,7 @@ namespace Singularity
             }
 
             private static bool TryParseSingleValue(string param, out float value) =>
-                float.TryParse(param, out value);
+                float.TryParse(param, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
 
             /// <summary>
             /// Needs exactly two comma-separated numbers, for example "clampint(0, 100)". Three or
@@ -365,15 +366,15 @@ namespace Singularity
                 min = max = 0;
                 var parts = param.Split(',');
                 return parts.Length == 2 &&
-                       float.TryParse(parts[0].Trim(), out min) &&
-                       float.TryParse(parts[1].Trim(), out max);
+                       float.TryParse(parts[0].Trim(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out min) &&
+                       float.TryParse(parts[1].Trim(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out max);
             }
 
             /// <summary>
             /// Mathf.RoundToInt rounds halves to even, so 2.5 becomes "2" and 3.5 becomes "4".
             /// </summary>
-            private static string FormatRounded(float value) => Mathf.RoundToInt(value).ToString();
-            private static string FormatFloat(float value) => value.ToString();
+            private static string FormatRounded(float value) => Mathf.RoundToInt(value).ToString(CultureInfo.InvariantCulture);
+            private static string FormatFloat(float value) => value.ToString(CultureInfo.InvariantCulture);
 
             /// <summary>
             /// Each comma-separated part is processed on its own. Empty and non-numeric parts are
@@ -394,7 +395,7 @@ namespace Singularity
                         continue;
                     }
 
-                    if (float.TryParse(trimmed, out var num))
+                    if (float.TryParse(trimmed, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var num))
                     {
                         var result = _operation(num);
                         results.Add(_formatResult(result));
