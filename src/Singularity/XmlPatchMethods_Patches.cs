@@ -366,8 +366,8 @@ namespace Singularity
                 min = max = 0;
                 var parts = param.Split(',');
                 return parts.Length == 2 &&
-                       float.TryParse(parts[0].Trim(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out min) &&
-                       float.TryParse(parts[1].Trim(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out max);
+                       TryParseSingleValue(parts[0].Trim(), out min) &&
+                       TryParseSingleValue(parts[1].Trim(), out max);
             }
 
             /// <summary>
@@ -395,7 +395,7 @@ namespace Singularity
                         continue;
                     }
 
-                    if (float.TryParse(trimmed, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var num))
+                    if (TryParseSingleValue(trimmed, out var num))
                     {
                         var result = _operation(num);
                         results.Add(_formatResult(result));
