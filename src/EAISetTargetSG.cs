@@ -259,14 +259,14 @@ namespace Singularity.EAI
             targetTypes = [];
             if (_livingTargetOverrides.Count > 0)
             {
-                foreach (var uhhh in _livingTargetOverrides.Keys)
-                    targetTypes.Add(uhhh);
+                foreach (var type in _livingTargetOverrides.Keys)
+                    targetTypes.Add(type);
             }
 
             if (_data.Group != null && _data.Group.SharedTargetTypes.Count > 0)
             {
-                foreach (var uhhh in _data.Group.SharedTargetTypes)
-                    targetTypes.Add(uhhh);
+                foreach (var type in _data.Group.SharedTargetTypes)
+                    targetTypes.Add(type);
             }
 
             // With no living types configured but corpse rules present, every EntityAlive becomes
@@ -503,13 +503,13 @@ namespace Singularity.EAI
 
             // Any living player is handled like a hostile, whether or not it has noticed this
             // entity.
-            bool isPlayerProb = candidate is EntityPlayer && candidate.IsAlive();
+            bool isLivingPlayer = candidate is EntityPlayer && candidate.IsAlive();
 
             int priority = -1;
 
             if (!isDead)
             {
-                if (isRevengeTarget || isHostile || isPlayerProb)
+                if (isRevengeTarget || isHostile || isLivingPlayer)
                 {
                     if (!localShouldEngage)
                     {
