@@ -299,8 +299,8 @@ namespace Singularity.EAI
             EntityAlive attackTarget = theEntity.GetAttackTarget();
             if (attackTarget != null)
             {
-                float dist = (attackTarget.position - theEntity.position).sqrMagnitude;
-                if (dist <= maxRangeSq)
+                float distSq = (attackTarget.position - theEntity.position).sqrMagnitude;
+                if (distSq <= maxRangeSq)
                 {
                     EvaluateCandidate(attackTarget, targetTypes, ref best, ref bestPriority, ref bestDistSq);
                 }
@@ -309,8 +309,8 @@ namespace Singularity.EAI
             EntityAlive revengeTarget = theEntity.GetRevengeTarget();
             if (revengeTarget != null && revengeTarget != attackTarget)
             {
-                float dist = (revengeTarget.position - theEntity.position).sqrMagnitude;
-                if (dist <= maxRangeSq)
+                float distSq = (revengeTarget.position - theEntity.position).sqrMagnitude;
+                if (distSq <= maxRangeSq)
                 {
                     EvaluateCandidate(revengeTarget, targetTypes, ref best, ref bestPriority, ref bestDistSq);
                 }
@@ -327,8 +327,8 @@ namespace Singularity.EAI
                 && noisePlayer != attackTarget
                 && noisePlayer != revengeTarget)
             {
-                float dist = (noisePlayer.position - theEntity.position).sqrMagnitude;
-                if (dist <= maxRangeSq && IsAllowedType(noisePlayer, targetTypes))
+                float distSq = (noisePlayer.position - theEntity.position).sqrMagnitude;
+                if (distSq <= maxRangeSq && IsAllowedType(noisePlayer, targetTypes))
                 {
                     EvaluateCandidate(noisePlayer, targetTypes, ref best, ref bestPriority, ref bestDistSq);
 
@@ -383,17 +383,17 @@ namespace Singularity.EAI
                 if (_data != null && _data.IsInSameGroupAs(candidate))
                     continue;
 
-                float dist = (candidate.position - theEntity.position).sqrMagnitude;
+                float distSq = (candidate.position - theEntity.position).sqrMagnitude;
                 bool isCorpse = candidate.IsDead();
 
                 if (isCorpse)
                 {
-                    if (dist > corpseRange * corpseRange)
+                    if (distSq > corpseRange * corpseRange)
                         continue;
                 }
                 else
                 {
-                    if (dist > livingRange * livingRange)
+                    if (distSq > livingRange * livingRange)
                         continue;
                 }
 
