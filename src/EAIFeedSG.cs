@@ -317,26 +317,26 @@ namespace Singularity.EAI
                 return false;
             }
             
-            EntityAlive alphaTarget = _data.Group.SharedTarget;
-            if (!alphaTarget || !alphaTarget.IsAlive())
+            EntityAlive sharedTarget = _data.Group.SharedTarget;
+            if (!sharedTarget || !sharedTarget.IsAlive())
             {
                 return false;
             }
             
             // The pack's shared target is fighting a packmate.
-            EntityAlive alphaAttackerAttacker = alphaTarget.GetAttackTarget();
-            if (alphaAttackerAttacker && _data.IsInSameGroupAs(alphaAttackerAttacker))
+            EntityAlive sharedTargetAttackTarget = sharedTarget.GetAttackTarget();
+            if (sharedTargetAttackTarget && _data.IsInSameGroupAs(sharedTargetAttackTarget))
             {
                 return true;
             }
             
-            EntityAlive alphaAttackerRevenge = alphaTarget.GetRevengeTarget();
-            if (alphaAttackerRevenge && _data.IsInSameGroupAs(alphaAttackerRevenge))
+            EntityAlive sharedTargetRevengeTarget = sharedTarget.GetRevengeTarget();
+            if (sharedTargetRevengeTarget && _data.IsInSameGroupAs(sharedTargetRevengeTarget))
             {
                 return true;
             }
             
-            if (alphaTarget.GetAttackTarget() == theEntity || alphaTarget.GetRevengeTarget() == theEntity)
+            if (sharedTarget.GetAttackTarget() == theEntity || sharedTarget.GetRevengeTarget() == theEntity)
             {
                 return true;
             }
