@@ -261,8 +261,6 @@ namespace Singularity.EAI
             
             _attackTimeout = EAT_ATTACK_INTERVAL + GetRandom(EAT_RANDOM_EXTRA);
             
-            ParticleEffect pe;
-            
             // Only even counts bite, while blood shows every interval, so damage lands on every
             // second interval.
             if ((_eatCount & 1) == 0)
@@ -275,7 +273,7 @@ namespace Singularity.EAI
                 _data?.Eat(eatDamage);
             }
             
-            pe = new ParticleEffect("blood_eat", 
+            ParticleEffect pe = new ParticleEffect("blood_eat", 
                 new Vector3(0f, 0.04f, 0.08f), 1f, Color.white, null, 
                 theEntity.entityId, ParticleEffect.Attachment.Head);
             GameManager.Instance.SpawnParticleEffectServer(pe, theEntity.entityId);
