@@ -37,12 +37,12 @@ namespace Singularity.EAI
         private const float RANGE_ADJUST_THRESHOLD = 2.5f;
         private const float RANGE_ADJUST_AMOUNT = 0.3f;
 
-        // Attack timing
-        private const float ATTACK_TIMEOUT_TICKS_BASE = 6f;
+        // Path request timing
+        private const float PATH_COUNTER_TICKS_BASE = 6f;
         /// <summary>
         /// Paths are requested every 6 ticks plus a random extra from GetRandom(10).
         /// </summary>
-        private const int ATTACK_TIMEOUT_RANDOM_EXTRA = 10;
+        private const int PATH_COUNTER_RANDOM_EXTRA = 10;
 
         // Path counter
         private const float PATH_COUNTER_DIST_FACTOR = 20f;
@@ -192,7 +192,7 @@ namespace Singularity.EAI
                 return;
             }
 
-            pathCounter = (int)(ATTACK_TIMEOUT_TICKS_BASE + GetRandom(ATTACK_TIMEOUT_RANDOM_EXTRA));
+            pathCounter = (int)(PATH_COUNTER_TICKS_BASE + GetRandom(PATH_COUNTER_RANDOM_EXTRA));
             var targetLocation = GetMoveToLocation(maxDist);
 
             // For a target more than 8 below, path requests wait 40 ticks longer. The seek offset

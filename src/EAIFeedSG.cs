@@ -27,8 +27,8 @@ namespace Singularity.EAI
         private const int EAT_RANDOM_EXTRA = 10;
         private const float EAT_ATTACK_RANGE_OFFSET = 0.1f;
         private const float Y_DIFF_THRESHOLD_FOR_PATH_REFRESH = 2.1f;
-        private const float ATTACK_TIMEOUT_TICKS_BASE = 6f;
-        private const int ATTACK_TIMEOUT_RANDOM_EXTRA = 10;
+        private const float PATH_COUNTER_TICKS_BASE = 6f;
+        private const int PATH_COUNTER_RANDOM_EXTRA = 10;
         private const float EXECUTE_DELAY = 0.1f;
         
         public override void Init(EntityAlive _theEntity)
@@ -219,7 +219,7 @@ namespace Singularity.EAI
             if (--_pathCounter <= 0 && theEntity.CanNavigatePath() && 
                 !GamePath.PathFinderThread.Instance.IsCalculatingPath(theEntity.entityId))
             {
-                _pathCounter = (int)(ATTACK_TIMEOUT_TICKS_BASE + GetRandom(ATTACK_TIMEOUT_RANDOM_EXTRA));
+                _pathCounter = (int)(PATH_COUNTER_TICKS_BASE + GetRandom(PATH_COUNTER_RANDOM_EXTRA));
                 
                 Vector3 movePos = GetMoveToLocation(maxDist);
                 theEntity.FindPath(movePos, theEntity.GetMoveSpeedAggro(), true, this);
