@@ -65,7 +65,7 @@ namespace Singularity.EAI
             // new. A jump of 1 or more leaves the estimate as it was.
             if (targetVel.sqrMagnitude < 1f)
             {
-                entityTargetVel = entityTargetVel * MAX_DIST_MIN + targetVel * SEEK_OFFSET_CENTER;
+                entityTargetVel = entityTargetVel * 0.7f + targetVel * 0.3f;
             }
 
             entityTargetPos = targetPos;
