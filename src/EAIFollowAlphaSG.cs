@@ -11,7 +11,7 @@ namespace Singularity.EAI
         private SGAI.EData _data;
         
         // instanced from xml
-        private float _followDistance = -1f;
+        private float _followDistance = DEFAULT_FOLLOW_DISTANCE;
         
         private Vector3 _targetPos;
         private float _repathTimer;

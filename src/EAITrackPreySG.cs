@@ -12,8 +12,8 @@ namespace Singularity.EAI
     public class EAITrackPreySG : EAIBase
     {
         private readonly List<Type> _preyTypes = [];
-        private float _searchRadius = 100f;
-        private float _stopDistance = 2f;
+        private float _searchRadius = DEFAULT_SEARCH_RADIUS;
+        private float _stopDistance = DEFAULT_STOP_DISTANCE;
         private bool _useLightModifier = false;
 
         private const float DEFAULT_SEARCH_RADIUS = 100f;
