@@ -90,8 +90,7 @@ namespace Singularity.EAI
                 if (_healOnDigest)
                 {
                     // Heals by MaxFood on each successful digest, not by the amount digested.
-                    int healAmount = _data.MaxFood;
-                    theEntity.AddHealth(healAmount);
+                    theEntity.AddHealth(_data.MaxFood);
                 }
             }
         }

@@ -415,21 +415,19 @@ namespace Singularity.EAI
                 return false;
             }
 
-            // The point CanExecute chose, after its minimum-distance swap.
-            Vector3 safePos = _targetPos;
-
             // Returning false here makes Continue end the retreat when the navigator has no path.
-            if (Vector3.Distance(_entity.position, safePos) < DISTANCE_TO_SAFE_LOCATION_EPSILON)
+            // _targetPos is the point CanExecute chose, after its minimum-distance swap.
+            if (Vector3.Distance(_entity.position, _targetPos) < DISTANCE_TO_SAFE_LOCATION_EPSILON)
             {
                 return false;
             }
 
-            if (!IsLocationValid(safePos))
+            if (!IsLocationValid(_targetPos))
             {
                 return false;
             }
 
-            _entity.FindPath(safePos, _entity.GetMoveSpeedPanic(), false, this);
+            _entity.FindPath(_targetPos, _entity.GetMoveSpeedPanic(), false, this);
             return true;
         }
 

@@ -181,11 +181,10 @@ namespace Singularity.EAI
             float bestDistSq = float.MaxValue;
             var startPos = theEntity.position;
 
-            float searchRadius = _searchRadius;
             // A cube of side 2 × radius, so corners reach beyond the radius. Radius 100 gives a
             // 200 m cube whose corners are about 173 m away.
             Bounds bounds = new Bounds(startPos,
-                new Vector3(searchRadius * 2f, searchRadius * 2f, searchRadius * 2f));
+                new Vector3(_searchRadius * 2f, _searchRadius * 2f, _searchRadius * 2f));
 
             foreach (Type type in _preyTypes)
             {
